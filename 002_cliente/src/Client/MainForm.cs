@@ -498,7 +498,7 @@ namespace StockClient
                 SetStatus(true);
                 return;
             }
-            var found = await ServerHost.FindOrBecomeServerAsync(_cfg.DiscoveryPort, _cfg.ServerPort);
+            var found = await ServerHost.FindOrBecomeServerAsync(_cfg.DiscoveryAddress, _cfg.DiscoveryPort, _cfg.ServerPort);
             if (found != null)
             {
                 _api.SetServer(found.Item1, found.Item2);
@@ -550,7 +550,7 @@ namespace StockClient
             if (!online)
             {
                 // Si el server se reinició con otra IP, lo vuelvo a buscar solo.
-                var found = await ServerHost.FindOrBecomeServerAsync(_cfg.DiscoveryPort, _cfg.ServerPort);
+                var found = await ServerHost.FindOrBecomeServerAsync(_cfg.DiscoveryAddress, _cfg.DiscoveryPort, _cfg.ServerPort);
                 if (found != null)
                 {
                     _api.SetServer(found.Item1, found.Item2);

@@ -72,9 +72,9 @@ namespace StockClient
         /// segundos; mientras tanto se sigue haciendo discovery.
         /// </summary>
         public static async Task<Tuple<string, int>> FindOrBecomeServerAsync(
-            int discoveryPort, int apiPort)
+            string discoveryAddress, int discoveryPort, int apiPort)
         {
-            var lan = await Task.Run(() => ApiClient.Discover(discoveryPort, 1500));
+            var lan = await Task.Run(() => ApiClient.Discover(discoveryAddress, discoveryPort, 1500));
             if (lan != null) return lan;
 
             lock (_lock)
@@ -86,7 +86,7 @@ namespace StockClient
             {
                 await Task.Delay(_rnd.Next(400, 2500));
 
-                lan = await Task.Run(() => ApiClient.Discover(discoveryPort, 1200));
+                lan = await Task.Run(() => ApiClient.Discover(discoveryAddress, discoveryPort, 1200));
                 if (lan != null) return lan;
 
                 await Task.Run(() => StockServer.ServerRuntime.StartAll(BaseDir));

@@ -118,7 +118,7 @@ namespace StockClient
 
         // === Descubrimiento en la red ===
         // Devuelve la IP y el puerto del servidor que responde, o null.
-        public static Tuple<string, int> Discover(int discoveryPort, int timeoutMs)
+        public static Tuple<string, int> Discover(string address, int discoveryPort, int timeoutMs)
         {
             try
             {
@@ -127,7 +127,7 @@ namespace StockClient
                     udp.EnableBroadcast = true;
                     udp.Client.ReceiveTimeout = timeoutMs;
                     byte[] pregunta = System.Text.Encoding.UTF8.GetBytes("STOCK_DESCUBRIR_V1");
-                    udp.Send(pregunta, pregunta.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, discoveryPort));
+                    udp.Send(pregunta, pregunta.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Parse(address), discoveryPort));
                     var remote = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
                     int end = Environment.TickCount + timeoutMs;
                     while (Environment.TickCount < end)

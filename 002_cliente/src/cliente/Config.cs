@@ -11,6 +11,7 @@ namespace StockClient
         public string ServerHost = "";   // IP o nombre del servidor; vacío = no conectado aún
         public int ServerPort = 8765;
         public int DiscoveryPort = 8766;
+        public string DiscoveryAddress = "255.255.255.255";   // a dónde se manda la pregunta del discovery
 
         private static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "StockCliente"); } }
         private static string IniPath { get { return Path.Combine(Dir, "cliente.ini"); } }
@@ -31,6 +32,7 @@ namespace StockClient
                         if (key == "servidor") cfg.ServerHost = val;
                         else if (key == "puerto") { int p; if (int.TryParse(val, out p)) cfg.ServerPort = p; }
                         else if (key == "puerto_descubrimiento") { int p; if (int.TryParse(val, out p)) cfg.DiscoveryPort = p; }
+                        else if (key == "direccion_descubrimiento") cfg.DiscoveryAddress = val;
                     }
                 }
             }
@@ -48,6 +50,7 @@ namespace StockClient
                 sb.AppendLine("servidor=" + ServerHost);
                 sb.AppendLine("puerto=" + ServerPort);
                 sb.AppendLine("puerto_descubrimiento=" + DiscoveryPort);
+                sb.AppendLine("direccion_descubrimiento=" + DiscoveryAddress);
                 File.WriteAllText(IniPath, sb.ToString(), Encoding.UTF8);
             }
             catch { }

@@ -87,4 +87,63 @@ namespace StockClient
             using (var f = new BarcodeForm(bmp, file)) f.ShowDialog(owner);
         }
     }
+
+    // Code 39: cada carácter son 9 elementos (5 barras y 4 espacios alternados), 3 de ellos anchos.
+    // La imagen sale a 300 ppp para imprimirla a tamaño real.
+    public static class Barcode39
+    {
+        private const string Chars = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ-. $/+%*";
+
+        // Tabla estándar, en el mismo orden que Chars: n = angosto, w = ancho.
+        private static readonly string[] Patterns =
+        {
+            "nnnwwnwnn", "wnnwnnnnw", "nnwwnnnnw", "wnwwnnnnn", "nnnwwnnnw", "wnnwwnnnn", "nnwwwnnnn", "nnnwnnwnw", "wnnwnnwnn", "nnwwnnwnn",
+            "wnnnnwnnw", "nnwnnwnnw", "wnwnnwnnn", "nnnnwwnnw", "wnnnwwnnn", "nnwnwwnnn", "nnnnnwwnw", "wnnnnwwnn", "nnwnnwwnn", "nnnnwwwnn",
+            "wnnnnnnww", "nnwnnnnww", "wnwnnnnwn", "nnnnwnnww", "wnnnwnnwn", "nnwnwnnwn", "nnnnnnwww", "wnnnnnwwn", "nnwnnnwwn", "nnnnwnwwn",
+            "wwnnnnnnw", "nwwnnnnnw", "wwwnnnnnn", "nwnnwnnnw", "wwnnwnnnn", "nwwnwnnnn", "nwnnnnwnw", "wwnnnnwnn", "nwwnnnwnn",
+            "nwnwnwnnn", "nwnwnnnwn", "nwnnnwnwn", "nnnwnwnwn", "nwnnwnwnn"
+        };
+
+        private const int Narrow = 3;            // 0,25 mm a 300 ppp
+        private const int Wide = Narrow * 3;
+        private const int Quiet = Narrow * 10;   // margen en blanco a cada lado
+        private const int BarHeight = 177;       // 15 mm
+        private const int TextHeight = 50;
+
+        // Devuelve null si el código está vacío o tiene caracteres que Code 39 no admite.
+        public static Bitmap Generate(string code, string productName)
+        {
+            if (string.IsNullOrEmpty(code)) return null;
+            code = code.ToUpperInvariant();   // las minúsculas se codifican como mayúsculas
+            foreach (char c in code)
+                if (c == '*' || Chars.IndexOf(c) < 0) return null;
+            string text = "*" + code + "*";
+
+            int charWidth = 6 * Narrow + 3 * Wide;
+            int width = 2 * Quiet + text.Length * (charWidth + Narrow) - Narrow;
+            var bmp = new Bitmap(width, TextHeight + BarHeight + TextHeight);
+            bmp.SetResolution(300, 300);
+            using (Graphics g = Graphics.FromImage(bmp))
+            using (var font = new Font("Arial", 34, GraphicsUnit.Pixel))
+            using (var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
+            {
+                g.Clear(Color.White);
+                g.DrawString(productName ?? "", font, Brushes.Black, new RectangleF(0, 0, width, TextHeight), center);
+                int x = Quiet;
+                foreach (char c in text)
+                {
+                    string pattern = Patterns[Chars.IndexOf(c)];
+                    for (int i = 0; i < 9; i++)
+                    {
+                        int w = pattern[i] == 'w' ? Wide : Narrow;
+                        if (i % 2 == 0) g.FillRectangle(Brushes.Black, x, TextHeight, w, BarHeight);
+                        x += w;
+                    }
+                    x += Narrow;   // separación entre caracteres
+                }
+                g.DrawString(code, font, Brushes.Black, new RectangleF(0, TextHeight + BarHeight, width, TextHeight), center);
+            }
+            return bmp;
+        }
+    }
 }
