@@ -6,9 +6,12 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
+using Npgsql;
 using StockClient;
+using StockServer;
 using Xunit;
 
 namespace StockTests
@@ -74,6 +77,49 @@ namespace StockTests
             Assert.Equal("Almacén", edited["category"].ToString());
             Assert.Equal(4, edited["stock"].Value<int>());
             Assert.False(edited["has_photo"].Value<bool>());
+        }
+    }
+
+    // La ventana principal: el refresco cada 3 s del producto abierto.
+    [Collection("servidor")]
+    public class MainFormTests
+    {
+        private readonly ServerFixture _f;
+
+        public MainFormTests(ServerFixture f) { _f = f; }
+
+        private static object Call(MainForm form, string name, params object[] args)
+        {
+            return typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
+        [Fact]
+        public void RefreshKeepsTheProductOpenedWhileItWasFetching()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            JToken first = _f.Api.Create(new JObject { ["barcode"] = "TICK-1", ["name"] = "Fideos", ["price"] = 10 }).Result;
+            JToken second = _f.Api.Create(new JObject { ["barcode"] = "TICK-2", ["name"] = "Arroz", ["price"] = 20 }).Result;
+            var form = new MainForm(new ClientConfig(), _f.Api);
+            form.Show();
+            Call(form, "ShowProduct", first);
+
+            // Con la tabla bloqueada el pedido del tick queda esperando; mientras, se abre otro producto.
+            var db = new Db(Config.Load(_f.Dir));
+            using (NpgsqlConnection conn = db.Open(), watch = db.Open())
+            using (NpgsqlTransaction tx = conn.BeginTransaction())
+            {
+                new NpgsqlCommand("LOCK TABLE products IN ACCESS EXCLUSIVE MODE", conn, tx).ExecuteNonQuery();
+                var tick = (Task)Call(form, "RefreshTickAsync");
+                var waiting = new NpgsqlCommand("SELECT count(*) FROM pg_stat_activity WHERE wait_event_type = 'Lock' AND query LIKE '%WHERE id=$1'", watch);
+                DateTime end = DateTime.Now.AddSeconds(4);
+                while ((long)waiting.ExecuteScalar() == 0 && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
+                Call(form, "ShowProduct", second);
+                tx.Commit();
+                while (!tick.IsCompleted) { Application.DoEvents(); Thread.Sleep(20); }
+            }
+            var current = (JObject)typeof(MainForm).GetField("_current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            form.Dispose();
+            Assert.Equal(second["id"].Value<long>(), current["id"].Value<long>());
         }
     }
 

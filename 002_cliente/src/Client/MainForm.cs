@@ -572,8 +572,13 @@ namespace StockClient
             {
                 try
                 {
-                    var fresh = await _api.GetProduct(_current["id"].Value<long>());
-                    ShowProduct((JObject)fresh);
+                    var id = _current["id"].Value<long>();
+                    var fresh = await _api.GetProduct(id);
+                    // Si entretanto abrieron otro producto, este dato ya no aplica.
+                    if (_current != null && _current["id"].Value<long>() == id)
+                    {
+                        ShowProduct((JObject)fresh);
+                    }
                 }
                 catch
                 {
