@@ -72,7 +72,7 @@ namespace StockTests
             Field<ComboBox>(form, "cmbCategory").Text = "Almacén";
             JObject edited = Save(form, "Quitar foto");
 
-            Assert.Equal(created["id"], edited["id"]);
+            Assert.Equal(created["id"].Value<long>(), edited["id"].Value<long>());
             Assert.Equal("Harina 0000", edited["name"].ToString());
             Assert.Equal("Almacén", edited["category"].ToString());
             Assert.Equal(4, edited["stock"].Value<int>());
