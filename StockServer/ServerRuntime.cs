@@ -26,8 +26,7 @@ namespace StockServer
 
                 _udp = new UdpClient(cfg.DiscoveryPort);
                 UdpClient udp = _udp;
-                int apiPort = cfg.ApiPort;
-                new Thread(() => AnswerDiscovery(udp, apiPort)) { IsBackground = true, Name = "descubrimiento" }.Start();
+                new Thread(() => AnswerDiscovery(udp, cfg.ApiPort)) { IsBackground = true, Name = "descubrimiento" }.Start();
                 Log.Info("Respondiendo al descubrimiento en el puerto UDP " + cfg.DiscoveryPort + ".");
             }
             catch
